@@ -1,6 +1,13 @@
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
     using System;
+    using System.Runtime.InteropServices;
+
+    internal static class NativeMethods
+    {
+        [DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
+    }
 
     internal class AutoInitialize
     {
@@ -70,6 +77,8 @@ namespace Gui
             {
                 caller = "Constructor";
             }
+
+            System.Diagnostics.Debug.WriteLine($"[{caller}] {logMessage}");
         }
 
     }
