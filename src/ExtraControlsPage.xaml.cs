@@ -104,7 +104,7 @@ namespace Gui
                 // The SD card counts as ready only when present and reporting at least 1 MiB
                 // (1,048,576 bytes). A card reporting 512 KiB leaves SD browsing and recording
                 // disabled.
-                _isSdReady = s.SdStatus != SdStatus.NotPresent && s.TotalSizeBytes >= MinimumMatchingDriveSizeBytes;
+                _isSdReady = s.SdStatus != SdState.Absent && s.TotalSizeBytes >= MinimumMatchingDriveSizeBytes;
 
                 if (BrowseStorageCombo is ComboBox browseCombo)
                 {

@@ -540,7 +540,7 @@ namespace Gui
         private void UpdateSdActionAvailability(UvcLib.SystemStatus status)
         {
             // The card counts as ready only when it is found and reports at least 1 MiB.
-            _isSdReady = status.SdStatus != UvcLib.DeviceStatus.NotFound &&
+            _isSdReady = status.SdStatus != UvcLib.SdState.Absent &&
                          status.TotalSizeBytes >= MinimumMatchingDriveSizeBytes;
             // Formatting is also blocked while recording or while any SD operation is running.
             formatSdButton.IsEnabled = _isSdReady &&
