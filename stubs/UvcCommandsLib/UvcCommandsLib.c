@@ -199,7 +199,6 @@ EXPORT HRESULT WINAPI SetPropertyExtended(int propertyId, SAFEARRAY *value)
         camera.sdOpsState = OpsSuccess;
         return S_OK;
     case FormatSD:
-        camera.sdAvailableBytes = camera.sdTotalBytes;
         camera.sdOpsState = OpsSuccess;
         return S_OK;
     case FWUpgrade:
