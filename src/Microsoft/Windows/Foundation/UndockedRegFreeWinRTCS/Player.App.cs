@@ -1,7 +1,7 @@
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System;
-    using System.Runtime.InteropServices;
+    using global::System;
+    using global::System.Runtime.InteropServices;
 
     internal static class NativeMethods
     {
@@ -15,7 +15,7 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         /// Module initializers run before any other code in this module, so the base directory and
         /// the runtime are in place before the first WinRT activation.
         /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void AccessWindowsAppSDK()
         {
             // When resolving registration-free activations.
