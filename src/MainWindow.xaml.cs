@@ -299,16 +299,16 @@ namespace Gui
             {
                 // SettingsItem is not part of NavView.MenuItems, and doesn't have a Tag.
                 NavView.SelectedItem = (NavigationViewItem)NavView.SettingsItem;
-                // The settings page hides the side panel, and the camera column spans both grid
-                // columns so it takes the full width.
-                RightColumn.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-                Grid.SetColumnSpan(LeftColumn, 2);
+                // The side panel holds the frame, so it spans both grid columns and the settings
+                // page takes the full width; the settings page hides the camera itself.
+                Grid.SetColumn(RightColumn, 0);
+                Grid.SetColumnSpan(RightColumn, 2);
             }
             else if (ContentFrame.SourcePageType != null)
             {
                 // Every other page restores the two-column layout.
-                RightColumn.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-                Grid.SetColumnSpan(LeftColumn, 1);
+                Grid.SetColumn(RightColumn, 1);
+                Grid.SetColumnSpan(RightColumn, 1);
 
                 // Select the nav view item that corresponds to the page being navigated to.
                 NavView.SelectedItem = NavView.MenuItems.OfType<NavigationViewItem>().First(i => i.Tag.Equals(ContentFrame.SourcePageType.FullName.ToString()));
