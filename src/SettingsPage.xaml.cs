@@ -302,6 +302,7 @@ namespace Gui
                 App.Log("Firmware update initiated. Polling upgrade state...", nameof(PerformFirmwareUpdate));
 
                 // Step 6: Poll FWUpgradeState until completion or failure
+                bool upgradeSucceeded = false;
                 for (int pollCount = 0; pollCount < 60; pollCount++)
                 {
                     if (_firmwareUpdateCts.Token.IsCancellationRequested)
@@ -320,6 +321,7 @@ namespace Gui
                     if (upgradeState == UvcLib.OpsState.Success)
                     {
                         App.Log("Firmware upgrade completed successfully", nameof(PerformFirmwareUpdate));
+                        upgradeSucceeded = true;
                         break;
                     }
                     else if (upgradeState == UvcLib.OpsState.Failed)
@@ -329,6 +331,12 @@ namespace Gui
                         UvcLib.SetFWUpgradeOp(UvcLib.FwOps.ClearFW);
                         throw new Exception("Camera reported firmware upgrade failure");
                     }
+                }
+
+                if (!upgradeSucceeded)
+                {
+                    // Like a missing volume, this is handled by the general catch below.
+                    throw new Exception("Camera did not report a completed firmware upgrade in time.");
                 }
 
                 ShowFirmwareUpdateResultIcon("\uE73E", "SystemFillColorSuccessBrush", "Update complete. Camera is restarting.");
