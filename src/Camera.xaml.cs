@@ -143,6 +143,9 @@ namespace Gui
         {
             App.Log("Camera::Camera_Loaded", "Camera_Loaded");
 
+            // Cleared again so a control loaded after an unload searches and refreshes anew.
+            _isShuttingDown = false;
+
             swapChainPanel.SizeChanged += SwapChainPanel_SizeChanged;
 
             _canvasDevice = CanvasDevice.GetSharedDevice();
@@ -190,6 +193,8 @@ namespace Gui
         {
             App.Log("Camera::Camera_Unloaded", "Camera_Unloaded");
 
+            // Cleared so the first frame after loading again raises Connected.
+            _isConnected = false;
             SetCameraConnectionState(false);
             // Set before any teardown so loops and callbacks running meanwhile see it and stop.
             _isShuttingDown = true;
@@ -252,7 +257,8 @@ namespace Gui
         private async Task TryInitializeCameraWithRetryAsync()
         {
             // Loops until a camera initializes, the control is shutting down, or 120 seconds pass.
-            // Shutdown is checked only between attempts, so a running attempt completes first.
+            // Shutdown is checked between attempts and while UvcLib is polled, so a running
+            // capture attempt completes first.
             int attempt = 0;
             DateTime startTime = DateTime.UtcNow;
 
@@ -275,14 +281,17 @@ namespace Gui
                 {
                     App.Log("Camera initialized successfully", "TryInitializeCameraWithRetryAsync");
                     // Polled on the thread pool every 100 ms with no upper limit, so the UI thread
-                    // stays free. It returns only once UvcLib.Initialize succeeds.
+                    // stays free. It returns once UvcLib.Initialize succeeds or shutdown begins.
                     await Task.Run(() =>
                     {
-                        while (!UvcLib.Initialize()) // Retries until it returns true
+                        while (!_isShuttingDown && !UvcLib.Initialize()) // Retries until it returns true
                         {
                             Thread.Sleep(100);
                         }
                     });
+
+                    if (_isShuttingDown)
+                        break;
 
                     App.Log("UvcLib initialized successfully", "TryInitializeCameraWithRetryAsync");
 
@@ -1551,6 +1560,10 @@ namespace Gui
 
         private void RenderFrame()
         {
+            // Reset pending flag, also when this render returns early, so the next frame queues
+            // one again.
+            Interlocked.Exchange(ref _renderPending, 0);
+
             if (_isShuttingDown)
             {
                 return;
@@ -1561,12 +1574,9 @@ namespace Gui
                 return;
             }
 
-            // Reset pending flag
-            Interlocked.Exchange(ref _renderPending, 0);
-
             // Drain all pending frames — only render the latest
             SoftwareBitmap? bitmap;
-            // The pending flag is cleared just before this drain, not after it. A frame stored
+            // The pending flag is cleared before this drain, not after it. A frame stored
             // while drawing then queues a fresh RenderFrame. Clearing afterwards could leave that
             // frame in the slot with no render queued.
             while ((bitmap = Interlocked.Exchange(ref _backBuffer, null)) != null)
