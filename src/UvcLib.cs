@@ -448,8 +448,10 @@ namespace Gui
             {
                 var flags = value ? (int)PropertyFlag.Auto : (int)PropertyFlag.Manual;
                 // Rewrites the current temperature with the new flag, so switching mode keeps the
-                // temperature. This costs one read and one write.
-                SetPropertyWithFlags(VideoProperty.WhiteBalance, WhiteBalanceTemperature, flags);
+                // temperature. This costs one read and one write. A failed or empty read throws
+                // here, so nothing is written.
+                var values = GetPropertyWithFlags(VideoProperty.WhiteBalance);
+                SetPropertyWithFlags(VideoProperty.WhiteBalance, values[ArrIndexValue], flags);
             }, "White Balance Auto mode");
         }
 
@@ -567,9 +569,9 @@ namespace Gui
         }
 
         /// <summary>
-        /// The getter is not a plain read. It resends an 8-byte request built from the Id and Op
-        /// stored by the setter or PrepareIspGet, with the value bytes left zero, then reads the
-        /// response. Each call sends one request.
+        /// The getter is not a plain read. It resends an 8-byte Get request for the Id stored by
+        /// the setter or PrepareIspGet, with the value bytes left zero, then reads the response.
+        /// Each call sends one request.
         /// </summary>
         public static IspPayload DirectISP
         {
@@ -577,7 +579,7 @@ namespace Gui
             {
                 try
                 {
-                    // Get latest value for Id and Op that was set
+                    // Get latest value for the Id that was set
                     if (string.IsNullOrEmpty(_lastIspId))
                     {
                         return new IspPayload(string.Empty, 0, 0);
@@ -589,7 +591,8 @@ namespace Gui
                     // An Id longer than 4 characters from PrepareIspGet is therefore cut to 4
                     // bytes. Non-ASCII characters encode as '?'.
                     Buffer.BlockCopy(System.Text.Encoding.ASCII.GetBytes(_lastIspId.PadRight(IspIdLength, '\0')), 0, request, 0, IspIdLength);
-                    request[IspOpOffset] = _lastIspOp;
+                    // Always a Get, so a read after a Set does not write zero to the register.
+                    request[IspOpOffset] = (byte)IspOp.Get;
                     request[IspUnusedOffset] = 0;
 
                     // Set the request
@@ -632,7 +635,7 @@ namespace Gui
                         throw new ArgumentException($"ID must be 1-{IspIdLength} characters");
                     }
 
-                    // Store the Id, Value and Op for the next get operation
+                    // Store the Id for the next get operation, and the Op as the last one sent
                     _lastIspId = value.Id;
                     _lastIspOp = value.Op;
 
