@@ -62,7 +62,7 @@ public sealed partial class SeparatedSlider : UserControl
         get => this.slider.Value;
         // The box is updated directly, because ValueChanged does not fire when the value is
         // unchanged.
-        set { this.slider.Value = value; UpdateValueBox( value ); }
+        set { this.slider.Value = value; UpdateValueBox( this.slider.Value ); }
     }
 
     public double Minimum {
