@@ -218,7 +218,6 @@ namespace Gui
         /// last setter or PrepareIspGet stored.
         /// </summary>
         private static string _lastIspId = string.Empty;
-        private static byte _lastIspOp = 0;
         private static InfoID _lastInfoId = InfoID.VersionFW;
         private static bool _hasGetInfoRequest = false;
 
@@ -565,7 +564,6 @@ namespace Gui
         public static void PrepareIspGet(string id)
         {
             _lastIspId = id;
-            _lastIspOp = (byte)IspOp.Get;
         }
 
         /// <summary>
@@ -635,9 +633,8 @@ namespace Gui
                         throw new ArgumentException($"ID must be 1-{IspIdLength} characters");
                     }
 
-                    // Store the Id for the next get operation, and the Op as the last one sent
+                    // Store the Id for the next get operation
                     _lastIspId = value.Id;
-                    _lastIspOp = value.Op;
 
                     var payload = new byte[IspPayloadSize];
                     Buffer.BlockCopy(System.Text.Encoding.ASCII.GetBytes(value.Id.PadRight(IspIdLength, '\0')), 0, payload, 0, IspIdLength);
