@@ -519,7 +519,7 @@ namespace Gui
                 return Enum.IsDefined(typeof(StorageOps), rawValue)
                     ? (StorageOps)rawValue
                     : StorageOps.BrowseOff;
-            }, $"{ToDisplayName(ExtendedVideoProperty.BrowseMassStorage)} state", (StorageOps)0x0);
+            }, $"{ToDisplayName(ExtendedVideoProperty.BrowseMassStorage)} state", StorageOps.BrowseOff);
             set => SafeExecute(() => SetPropertyExtended(ExtendedVideoProperty.BrowseMassStorage, [Convert.ToDouble(value)]), "storage", "browse");
         }
         public static bool IsSDFormatOn
@@ -552,11 +552,11 @@ namespace Gui
                 var opsState = bytes.Length > 18 && Enum.IsDefined(typeof(OpsState), bytes[18]) ? bytes[18] : (byte)0;
 
                 return new SystemStatus(
-                    (SdState)(byte)status,
+                    (SdState)status,
                     BitConverter.ToUInt64(bytes, 1),
                     BitConverter.ToUInt64(bytes, 9),
                     Convert.ToBoolean(bytes[17]),
-                    (OpsState)(byte)opsState
+                    (OpsState)opsState
                 );
             }, "camera status", new SystemStatus(SdState.Absent, 0, 0, false, OpsState.Idle));
         }
@@ -664,9 +664,9 @@ namespace Gui
             get => SafeExecute(() =>
             {
                 var values = GetPropertyExtended(ExtendedVideoProperty.FWUpgrade);
-                var rawValue = Convert.ToByte(values[0]);
+                var rawValue = Convert.ToByte(values[ArrIndexValue]);
                 return (OpsState)rawValue;
-            }, $"{ToDisplayName(ExtendedVideoProperty.FWUpgrade)} state", (OpsState)0x0);
+            }, $"{ToDisplayName(ExtendedVideoProperty.FWUpgrade)} state", OpsState.Idle);
         }
 
         public static void SetFWUpgradeOp(FwOps op)
