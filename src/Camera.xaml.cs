@@ -1246,17 +1246,13 @@ namespace Gui
                     }
 
                     // For MJPG and others, match a managed format
-                    MediaFrameFormat? matched = null;
-                    if (!IsH264(subtype))
-                    {
-                        matched = source.SupportedFormats
-                            .FirstOrDefault(f =>
-                                f.VideoFormat != null &&
-                                (int)f.VideoFormat.Width == width &&
-                                (int)f.VideoFormat.Height == height &&
-                                (int)Math.Round(Fps(f)) == fps &&
-                                string.Equals(f.Subtype, subtype, StringComparison.OrdinalIgnoreCase));
-                    }
+                    var matched = source.SupportedFormats
+                        .FirstOrDefault(f =>
+                            f.VideoFormat != null &&
+                            (int)f.VideoFormat.Width == width &&
+                            (int)f.VideoFormat.Height == height &&
+                            (int)Math.Round(Fps(f)) == fps &&
+                            string.Equals(f.Subtype, subtype, StringComparison.OrdinalIgnoreCase));
 
                     // Other subtypes are listed only if the managed source offers the same size,
                     // rounded fps and subtype. The rest are dropped.
@@ -1458,9 +1454,9 @@ namespace Gui
             {
                 // -1 is an error and 0 means no new frame yet. Any other value means the buffer
                 // holds a frame of the returned size.
-                int coherence = UvcLib.ReadDecodedFrame(buffer, bufSize, out var frameWidth, out var frameHeight);
+                int readResult = UvcLib.ReadDecodedFrame(buffer, bufSize, out var frameWidth, out var frameHeight);
 
-                if (coherence == -1)
+                if (readResult == -1)
                 {
                     errorCount++;
                     App.Log($"H264FrameLoop: ReadDecodedFrame error #{errorCount}", "H264FrameLoop");
@@ -1483,7 +1479,7 @@ namespace Gui
                 errorCount = 0;
 
                 // With no new frame the loop polls again at once, without sleeping.
-                if (coherence == 0)
+                if (readResult == 0)
                 {
                     // No new frame available yet
                     continue;
