@@ -231,8 +231,8 @@ namespace Gui
 
             this.AreCameraControlsLocked = true;
 
-            // Determine the selected index based on the preference
-            var pref = sender as ComboBox;
+            // Determine the selected index from the camera's browse operation
+            var combo = sender as ComboBox;
             // These indexes must match the ComboBoxItem order in the XAML (None, SD Card,
             // Snapshots) and the reverse mapping in SelectionChanged.
             int index = UvcLib.StorageBrowseOperation switch
@@ -241,7 +241,7 @@ namespace Gui
                 UvcLib.StorageOps.BrowseSnapshot => 2,
                 _ => 0
             };
-            pref.SelectedIndex = index;
+            combo.SelectedIndex = index;
 
             this.AreCameraControlsLocked = false;
         }
@@ -409,7 +409,6 @@ namespace Gui
             }
 
             bool isValidControl = IspControlLookup.ContainsKey(id);
-            IspInfoToggleButton.Visibility = isValidControl ? Visibility.Visible : Visibility.Collapsed;
 
             if (isValidControl)
             {
@@ -450,7 +449,7 @@ namespace Gui
         {
             string id = NormalizeControlId(IspIdBox.Text);
             // The ID is trimmed and upper-cased before checking, so " immr " is accepted as IMMR.
-            if (id.Length != 4)
+            if (id.Length != IspIdLength)
             {
                 SetIspStatus($"Control ID must be exactly 4 characters.", IspStatusKind.Error);
                 return;
@@ -484,7 +483,7 @@ namespace Gui
         private void IspSetButton_Click(object sender, RoutedEventArgs e)
         {
             string id = NormalizeControlId(IspIdBox.Text);
-            if (id.Length != 4)
+            if (id.Length != IspIdLength)
             {
                 SetIspStatus($"Control ID must be exactly 4 characters.", IspStatusKind.Error);
                 return;
@@ -673,7 +672,7 @@ namespace Gui
                         ToUshortNullable(c.max),
                         ToUshortNullable(c.defaultValue) ?? 0,
                         c.read_only))
-                    .Where(c => c.Id.Length == 4)
+                    .Where(c => c.Id.Length == IspIdLength)
                     .ToList();
 
                 App.Log($"ISP config loaded: {controls.Count} controls", nameof(LoadIspControls));
