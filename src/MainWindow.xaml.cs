@@ -203,7 +203,7 @@ namespace Gui
             throw new Exception("Failed to load Page " + e.SourcePageType.FullName);
         }
 
-        private void NavView_Loaded(object sender, EventArgs e)
+        private void CameraPanel_Loaded(object sender, EventArgs e)
         {
             cameraPanel.SetCameraComboBox(cameraSelector.ComboBox);
             cameraPanel.SetFormatComboBox(formatComboBox);
