@@ -637,7 +637,7 @@ namespace Gui
                 _ => "TextFillColorSecondaryBrush"
             };
 
-            if (Application.Current.Resources.TryGetValue(brushKey, out var brushObj2) && brushObj2 is SolidColorBrush textBrush)
+            if (Application.Current.Resources.TryGetValue(brushKey, out var textBrushObj) && textBrushObj is SolidColorBrush textBrush)
             {
                 IspStatusText.Foreground = textBrush;
             }
